@@ -1,0 +1,63 @@
+/*
+ * Tests through the plug-in as the loader joins it: a fresh stand-in world, Awake, then the
+ * patched host methods or DevHarness commands, and OnDestroy at the end.
+ */
+using System;
+using System.IO;
+using System.Reflection;
+using DispenserEverywhere.Example;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DispenserEverywhere.Tests
+{
+    public sealed class PluginTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "de-tests-" + Guid.NewGuid().ToString("N"));
+        private readonly Plugin _plugin;
+        private readonly PlanetFactory _factory;
+
+        public PluginTests()
+        {
+            _factory = StandInWorld.Build(_dir);
+            Program.WriteDevSettings(_dir);
+            _plugin = new Plugin();
+            Program.Call(_plugin, "Awake");
+        }
+
+        public void Dispose()
+        {
+            Program.Call(_plugin, "OnDestroy");
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+
+        private static string Run(string line) =>
+            (string)typeof(Dev.DevHarness).GetMethod("Execute", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { line });
+
+        [Fact]
+        public void Start_WritesConfig_InstallsPatches_AndOnDestroyRemovesThem()
+        {
+            MethodInfo pick = typeof(PlanetFactory).GetMethod("PickFromStorage");
+            Assert.Contains("AllowBigMiner = False", File.ReadAllText(Path.Combine(_dir, "config", Plugin.Guid + ".cfg")));
+            Assert.Single(HarmonyLib.Harmony.GetPatchInfo(pick).Prefixes);
+            Program.Call(_plugin, "OnDestroy");
+            Assert.Equal(0, HarmonyLib.Harmony.GetPatchInfo(pick)?.Prefixes.Count ?? 0);
+            Program.Call(_plugin, "Awake");
+        }
+
+        [Fact]
+        public void Placement_OnAssembler_LinksVirtualStorage_AndIsRefusedWhenForceIsOff()
+        {
+            Run("spawn 2303 14 1");
+            Assert.StartsWith("SIMPLACE OK", Run("simplace 1"));
+            int storage = _factory.entityPool[1].storageId;
+            Assert.True(storage > 0);
+            Assert.Equal(storage, _factory.transport.dispenserPool[1].storageId);
+
+            Run("spawn 2303 30 1");
+            ModConfig.ForcePlacementOk.Value = false;
+            Assert.StartsWith("SIMPLACE FAIL", Run("simplace 3"));
+        }
+    }
+}
