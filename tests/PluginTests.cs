@@ -5,6 +5,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using DispenserEverywhere.Core;
 using DispenserEverywhere.Example;
 using Xunit;
 
@@ -58,6 +59,28 @@ namespace DispenserEverywhere.Tests
             Run("spawn 2303 30 1");
             ModConfig.ForcePlacementOk.Value = false;
             Assert.StartsWith("SIMPLACE FAIL", Run("simplace 3"));
+        }
+
+        [Fact]
+        public void HiddenDispenser_GetsFullEnergy_ButAnEqualIdOnAnotherPlanetKeepsItsOwn()
+        {
+            Run("spawn 2303 14 1");
+            Run("simplace 1");
+            for (int i = 0; i < 3; i++) Program.Call(_plugin, "Update");
+            int hidden = HiddenDispensers.HiddenEntityForHost(_factory, 1);
+            Assert.True(hidden > 0);
+            DispenserComponent hiddenDisp = _factory.transport.dispenserPool[_factory.entityPool[hidden].dispenserId];
+
+            PlanetFactory other = StandInWorld.AddPlanet(2);
+            var e = new EntityData { protoId = 2107, modelIndex = (short)LDB.items.Select(2107).ModelIndex, pos = new UnityEngine.Vector3(0, 201, 0) };
+            while (other.transport.dispenserCursor <= hiddenDisp.id) other.AddEntityDataWithComponents(e, 0);
+            DispenserComponent plain = other.transport.dispenserPool[hiddenDisp.id];
+
+            hiddenDisp.SetPCState(8000);
+            plain.SetPCState(8000);
+            Assert.Equal(hiddenDisp.energyMax, hiddenDisp.energyPerTick);
+            Assert.Equal(8000, plain.energyPerTick);
+            Assert.Contains("guid=" + MultipleDeliveryBridge.PluginGuid, Run("mdinfo"));
         }
     }
 }

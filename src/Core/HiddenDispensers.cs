@@ -121,11 +121,12 @@ namespace DispenserEverywhere.Core
         }
 
         /// <summary>判断一个 DispenserComponent.id 是否为本模组创建的隐藏配送器。</summary>
-        internal static bool IsHiddenDispenserId(int dispenserId)
+        internal static bool IsHiddenDispenserId(DispenserComponent dispenser)
         {
             // Scans every registered hidden entity on every planet and decodes each key back into
-            // a planet id and an entity id. A dispenser id carries no planet, so a live match on
-            // any planet returns true.
+            // a planet id and an entity id. A match counts only on the planet whose dispenser pool
+            // holds this very component, so an equal id on another planet is not hidden.
+            int dispenserId = dispenser != null ? dispenser.id : 0;
             if (dispenserId <= 0) return false;
             foreach (KeyValuePair<long, int> kv in HostByHiddenEntity)
             {
@@ -139,7 +140,7 @@ namespace DispenserEverywhere.Core
                 // The pool slot must still hold this entity, meaning its id equals its index;
                 // otherwise the registration is stale and skipped.
                 if (f.entityPool[hiddenId].id != hiddenId) continue;
-                if (f.entityPool[hiddenId].dispenserId == dispenserId) return true;
+                if (f.entityPool[hiddenId].dispenserId == dispenserId && f.transport.dispenserPool[dispenserId] == dispenser) return true;
             }
             return false;
         }

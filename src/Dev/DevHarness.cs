@@ -2483,7 +2483,7 @@ namespace DispenserEverywhere.Dev
             // Without an entity argument only the bridge flags are printed.
             sb.AppendLine("MultipleDelivery pluginLoaded=" + MultipleDeliveryBridge.PluginLoaded
                 + " available=" + MultipleDeliveryBridge.IsAvailable
-                + " guid=org.examplemodder.MultipleDelivery");
+                + " guid=" + MultipleDeliveryBridge.PluginGuid);
             var planet = GameMain.mainPlayer?.planetData; var factory = planet?.factory;
             if (factory != null && parts.Length > 1)
             {

@@ -41,7 +41,7 @@ namespace DispenserEverywhere.Patches
                 return;
             // Runs after the game's SetPCState, so it overwrites whatever that method computed.
             // Dispensers with energyMax zero or less are left alone.
-            if (HiddenDispensers.IsHiddenDispenserId(__instance.id))
+            if (HiddenDispensers.IsHiddenDispenserId(__instance))
                 __instance.energyPerTick = __instance.energyMax;
         }
     }
