@@ -35,7 +35,7 @@ namespace DispenserEverywhere.Example
                 // Checked on the same one-second clock the dev harness polls on, after its poll.
                 if (UnityEngine.Time.unscaledTime >= nextQuitCheck)
                 {
-                    nextQuitCheck += 1f;
+                    nextQuitCheck = UnityEngine.Time.unscaledTime + 1f;
                     string cmd = Path.Combine(runDir, "devcmd.txt");
                     stop = File.Exists(cmd) && File.ReadAllLines(cmd).Any(l => l.Trim() == "quit");
                 }
