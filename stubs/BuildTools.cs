@@ -277,12 +277,15 @@ public struct BuildingParameters
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool PasteToFactoryObject(int objectId, PlanetFactory factory)
     {
-        ApplyPrebuildParametersToEntity(objectId, recipeId, filterId, factory);
+        CopyOnto(objectId, recipeId, filterId, factory);
         return true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void ApplyPrebuildParametersToEntity(int entityId, int recipeId, int filterId, PlanetFactory factory)
+    public static void ApplyPrebuildParametersToEntity(int entityId, int recipeId, int filterId, PlanetFactory factory) =>
+        CopyOnto(entityId, recipeId, filterId, factory);
+
+    private static void CopyOnto(int entityId, int recipeId, int filterId, PlanetFactory factory)
     {
         EntityData e = factory.entityPool[entityId];
         if (e.assemblerId > 0 && recipeId > 0)

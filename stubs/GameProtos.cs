@@ -174,7 +174,7 @@ public class PrefabDesc
     public bool isDispenser, isStorage, isAssembler, isBattleBase, isVeinCollector, isStation;
     public EMinerType minerType;
     public ERecipeType assemblerRecipeType;
-    public int assemblerSpeed = 10000;
+    public int assemblerSpeed = 1;
     public EAddonType addonType;
     public int storageCol, storageRow;
     public int dispenserMaxCourierCount;
