@@ -29,6 +29,7 @@ namespace DispenserEverywhere.Example
             player.position = new Vector3(0f, 200.2f, 0f);
             player.controller = new PlayerController { player = player };
             player.controller.actionBuild = new PlayerAction_Build(player.controller);
+            player.controller.actionBuild.SetToolsFactoryReferences();
             GameMain.mainPlayer = player;
             GameMain.gameTick = 0;
             GameMain.history = new GameHistoryData();

@@ -281,7 +281,9 @@ public class PlanetTransport
     public bool playerDeliveryEnabled;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public int NewDispenserComponent(int entityId, PrefabDesc desc)
+    public int NewDispenserComponent(int entityId, PrefabDesc desc) => AddDispenser(entityId, desc);
+
+    internal int AddDispenser(int entityId, PrefabDesc desc)
     {
         int id = PlanetFactory.FreeSlot(ref dispenserPool, ref dispenserCursor, d => d != null && d.id > 0);
         dispenserPool[id] = new DispenserComponent

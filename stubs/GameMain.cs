@@ -130,6 +130,8 @@ public static class GameSave
             f.Free();
             f.Import(r);
         }
+        // As in the game, loaded entities get their display once the import has ended.
+        for (int i = 1; i < f.entityCursor; i++) if (f.entityPool[i].id == i) f.CreateEntityDisplayComponents(i);
         return true;
     }
 
@@ -201,7 +203,7 @@ public static class GameSave
             }
             e.alt = e.pos.magnitude; e.localized = true;
             foreach (var c in conns) if (c.Item1.Item1 == i) f.conns[c.Item1] = c.Item2;
-            int eid = f.AddEntityDataWithComponents(e, 0);
+            int eid = f.AddEntity(e, 0, false);
             int storageId = r.ReadInt32(), size = r.ReadInt32();
             StorageComponent st = null;
             if (size > 0)

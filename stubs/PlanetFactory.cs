@@ -117,7 +117,10 @@ public class PlanetFactory
     /// names and a build collider, and connects a new dispenser to the storage on its slot 0.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public int AddEntityDataWithComponents(EntityData entity, int prebuildId)
+    public int AddEntityDataWithComponents(EntityData entity, int prebuildId) => AddEntity(entity, prebuildId, true);
+
+    /// <summary>The build step; a load restores with building false: no patched call, slot 0 connect or display.</summary>
+    internal int AddEntity(EntityData entity, int prebuildId, bool building)
     {
         int eid = FreeSlot(ref entityPool, ref entityCursor, x => x.id != 0);
         if (entityMutexs.Length < entityPool.Length) Array.Resize(ref entityMutexs, entityPool.Length);
@@ -159,9 +162,9 @@ public class PlanetFactory
         }
         if (desc.isDispenser)
         {
-            int did = transport.NewDispenserComponent(eid, desc);
+            int did = building ? transport.NewDispenserComponent(eid, desc) : transport.AddDispenser(eid, desc);
             ReadObjectConn(eid, 0, out _, out int below, out _);
-            if (below > 0 && below < entityPool.Length && entityPool[below].id == below && entityPool[below].storageId > 0)
+            if (building && below > 0 && below < entityPool.Length && entityPool[below].id == below && entityPool[below].storageId > 0)
                 transport.ConnectToDispenser(did, entityPool[below].storageId);
         }
         ColliderData bc = desc.buildCollider;
@@ -174,7 +177,7 @@ public class PlanetFactory
             bc.objId = eid;
             planet.physics.AddColliderData(eid, bc);
         }
-        CreateEntityDisplayComponents(eid);
+        if (building) CreateEntityDisplayComponents(eid);
         return eid;
     }
 

@@ -254,13 +254,18 @@ namespace DispenserEverywhere.Tests
             Run("simplace 1");
             Run("spawn 3009 24");
             Run("simplace 3");
+            Frames(2);
+            int hidden = HiddenDispensers.HiddenEntityForHost(_factory, 1), dispensers = _factory.transport.dispenserCursor;
+            Assert.True(hidden > 0);
             Assert.EndsWith("=> True", Run("savegame s"));
             Assert.EndsWith("=> True", Run("loadgame s"));
             Frames(2);
+            Assert.Equal(dispensers, _factory.transport.dispenserCursor);
+            Assert.Equal(hidden, HiddenDispensers.HiddenEntityForHost(_factory, 1));
+            Assert.Equal(0, _factory.entityPool[hidden].modelId);
             Assert.Equal(1, Disp(2).storage.entityId);
             Assert.Equal(_factory.entityPool[1].storageId, Disp(2).storageId);
             Assert.Equal(3, Disp(4).storage.entityId);
-            Assert.True(HiddenDispensers.HiddenEntityForHost(_factory, 1) > 0);
             Assert.EndsWith("=> False", Run("loadgame missing"));
         }
 
