@@ -155,6 +155,9 @@ namespace DispenserEverywhere.Tests
             Run("spawn 2303 14 1");
             Run("simplace 1");
             StorageComponent v = Disp(2).storage;
+            // The hidden dispenser shares the storage: its removal leaves the cleanup to the last one.
+            Frames(2);
+            Run("hdisp remove 1");
             Run("del 2");
             Assert.Equal(0, _factory.entityPool[1].storageId);
             Assert.Null(_factory.factoryStorage.storagePool[v.id]);
@@ -207,6 +210,15 @@ namespace DispenserEverywhere.Tests
             Assert.Equal(1101, Disp(hidden).filter);
             BuildingParameters.ApplyPrebuildParametersToEntity(1, 2, 0, _factory);
             Frames(1);
+            Assert.Equal(1102, Disp(hidden).filter);
+
+            // A hidden dispenser deleted while the plug-in was off is made again on a sync.
+            ModConfig.Enabled.Value = false;
+            Run("del " + hidden);
+            ModConfig.Enabled.Value = true;
+            Assert.StartsWith("该宿主没有隐藏配送器", Run("hdisp sync 1"));
+            Frames(1);
+            hidden = HiddenDispensers.HiddenEntityForHost(_factory, 1);
             Assert.Equal(1102, Disp(hidden).filter);
 
             Run("del 2");
@@ -272,6 +284,13 @@ namespace DispenserEverywhere.Tests
         [Fact]
         public void Tech_RegistersOnce_AndResearchSpeedsUpCouriers()
         {
+            // A step that fails after the append takes the tech out again, so the retry adds one.
+            var harmony = new HarmonyLib.Harmony("tests.preload");
+            harmony.Patch(typeof(TechProto).GetMethod("Preload2"), prefix: new HarmonyLib.HarmonyMethod(typeof(PluginTests).GetMethod(nameof(FailPreload), BindingFlags.NonPublic | BindingFlags.Static)));
+            Frames(1);
+            harmony.UnpatchAll("tests.preload");
+            Assert.Equal(3, LDB.techs.dataArray.Length);
+            typeof(FlightControlTech).GetField("_nextAttemptTime", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
             Frames(1);
             Assert.Equal(4, LDB.techs.dataArray.Length);
             Frames(1);
@@ -280,6 +299,8 @@ namespace DispenserEverywhere.Tests
             Run("techhash 300000");
             Assert.Equal(11, GameMain.history.logisticCourierSpeedScale);
         }
+
+        private static void FailPreload() => throw new InvalidOperationException("preload");
 
         [Fact]
         public void MultipleDelivery_GuessWritesSixSlots()

@@ -215,17 +215,27 @@ namespace DispenserEverywhere.Core
             ((Proto)proto).sid = ((Proto)proto).SID;
             // Preload and Preload2 run only after the tech is in the set and its lowercase sid
             // matches SID.
-            proto.Preload();
-            proto.Preload2();
-            // The matrix's loaded sprite is written into the tech's private sprite field when both
-            // exist.
-            if (purple != null && purple.iconSprite != null)
+            try
             {
-                FieldInfo spriteField = typeof(TechProto).GetField("_iconSprite", BindingFlags.NonPublic | BindingFlags.Instance);
-                if (spriteField != null)
+                proto.Preload();
+                proto.Preload2();
+                // The matrix's loaded sprite is written into the tech's private sprite field when
+                // both exist.
+                if (purple != null && purple.iconSprite != null)
                 {
-                    spriteField.SetValue(proto, purple.iconSprite);
+                    FieldInfo spriteField = typeof(TechProto).GetField("_iconSprite", BindingFlags.NonPublic | BindingFlags.Instance);
+                    if (spriteField != null)
+                    {
+                        spriteField.SetValue(proto, purple.iconSprite);
+                    }
                 }
+            }
+            catch
+            {
+                // A failed step takes the tech out of the set again, so the retry appends it once.
+                set.dataArray = oldArr;
+                if (indices != null) indices.Remove(id); else set.OnAfterDeserialize();
+                throw;
             }
 
             RegisteredId = id;

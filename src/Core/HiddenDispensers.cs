@@ -676,8 +676,8 @@ namespace DispenserEverywhere.Core
         }
 
         /// <summary>
-        /// When the host has no registration, this queues an ensure and returns 0; otherwise it
-        /// syncs at once.
+        /// When the host has no registration, or the sync drops a stale one, this queues an ensure
+        /// and returns 0; otherwise it syncs at once.
         /// </summary>
         internal static int ForceSync(PlanetFactory factory, int hostEntityId)
         {
@@ -685,7 +685,9 @@ namespace DispenserEverywhere.Core
             long key = HostKey(factory.planet.id, hostEntityId);
             if (!HiddenByHost.ContainsKey(key)) { PendingEnsure.Add(key); return 0; }
             SyncProducts(factory, hostEntityId);
-            return HiddenByHost[key];
+            int hidden;
+            if (!HiddenByHost.TryGetValue(key, out hidden)) { PendingEnsure.Add(key); return 0; }
+            return hidden;
         }
 
         /// <summary>把隐藏产物配送器的筛选覆盖成宿主造物机的当前产物。</summary>

@@ -262,7 +262,6 @@ namespace DispenserEverywhere.Core
         internal static void ClearPlacementOverride(int protoId)
         {
             PlacementOverrides.Remove(protoId);
-            ResetPlacementOverrides();
         }
 
         // 检查是否为某个协议 ID 设置了自定义放置覆盖。

@@ -140,6 +140,7 @@ namespace DispenserEverywhere.Dev
         /// </summary>
         private static DateTime _stressStart;
         private static int _stressProducedEach;
+        private static int _stressFilter;
         /// <summary>
         /// Set by the first stress run and never cleared in this class, so the baseline below is
         /// measured only once while the class stays loaded.
@@ -152,7 +153,7 @@ namespace DispenserEverywhere.Dev
         /// </summary>
         private static long _stressBaselineStore;
         /// <summary>
-        /// Items injected by all stress runs so far: each run adds its clamped host count times
+        /// Items injected by all stress runs so far: each run adds the count of hosts it built times
         /// producedEach. Example: stress 6 100 followed by stress 4 50 gives 600 + 200 = 800.
         /// </summary>
         private static long _stressAccumulated;
@@ -2116,6 +2117,7 @@ namespace DispenserEverywhere.Dev
             _stressHosts.Clear(); _stressSupplies.Clear(); _stressStorage = 0; _stressDemand = 0;
             _stressProducedEach = producedEach;
             int filterItem = int.Parse(filter);
+            _stressFilter = filterItem;
             // The baseline is measured only on the first run; later runs only add their injections
             // to the total.
             if (!_stressHasBaseline)
@@ -2125,8 +2127,6 @@ namespace DispenserEverywhere.Dev
                 _stressAccumulated = 0L;
                 _stressHasBaseline = true;
             }
-            // Example: 6 hosts at 100 each add 600 to the running total.
-            _stressAccumulated += (long)hosts * producedEach;
             var sw = Stopwatch.StartNew();
             var sb = new StringBuilder();
             for (int k = 0; k < hosts; k++)
@@ -2146,6 +2146,8 @@ namespace DispenserEverywhere.Dev
                 if (!TryAttachAt(factory, hostE, 2107, out int suppE)) { sb.AppendLine("host " + hostE + " 挂载失败"); continue; }
                 _stressHosts.Add(hostE); _stressSupplies.Add(suppE);
             }
+            // Only the hosts that were built count: 6 of them at 100 each add 600 to the total.
+            _stressAccumulated += (long)_stressSupplies.Count * producedEach;
             // 需求宿主：一个储物仓接收压测物品。
             Vector3 storeDir = (fwd - right * 0.2f).normalized;
             Vector3 storeSpot = (player.position + storeDir * 20f).normalized * (planet.realRadius + 0.2f);
@@ -2318,8 +2320,8 @@ namespace DispenserEverywhere.Dev
                 return "尚未执行 stress";
             var planet = GameMain.mainPlayer?.planetData; var factory = planet?.factory;
             if (factory == null) return "无工厂";
-            // The item is fixed at 1101 here, whatever filter the stress run used.
-            int filter = 1101;
+            // The item is the filter the last stress run used.
+            int filter = _stressFilter;
 
             long store = SumDemandStoreItems(factory, filter);
             long produced = SumProducedLeft(factory, filter);

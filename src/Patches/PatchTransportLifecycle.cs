@@ -1,9 +1,9 @@
 /*
  * Cleans up after a dispenser is removed. The prefix records the dispenser's storage and entity id
  * while its pool slot is still valid, and Harmony passes them to the postfix. The postfix first
- * notifies HiddenDispensers. Then, if the storage is bound in VirtualStorages, it unbinds it.
- * Unless another live dispenser still uses that storage directly or as its bottom storage, it also
- * removes the storage component and clears the host's storage id if that id still points to it.
+ * notifies HiddenDispensers. Then, if the storage is bound in VirtualStorages and no other live
+ * dispenser still uses it directly or as its bottom storage, it unbinds it, removes the storage
+ * component and clears the host's storage id if that id still points to it.
  */
 using DispenserEverywhere.Core;
 using HarmonyLib;
@@ -49,12 +49,13 @@ namespace DispenserEverywhere.Patches
                 // 视而不见回迁钩子；这里只处理"外部拆除"。
                 HiddenDispensers.OnDispenserRemoved(factory, id, __state.EntityId, __state.Storage);
             }
-            catch
+            catch (System.Exception e)
             {
+                Core.Log.Error("[Cleanup] 配送器 " + id + " 拆除时隐藏配送器处理异常：" + e);
             }
 
             if (!ModConfig.Enabled.Value) return;
-            // An exception from HiddenDispensers is swallowed above so that this storage cleanup
+            // An exception from HiddenDispensers is logged above so that this storage cleanup
             // still runs.
             StorageComponent storage = __state.Storage;
             if (storage == null) return;
@@ -63,8 +64,6 @@ namespace DispenserEverywhere.Patches
             // storages are left alone.
             if (!VirtualStorages.TryGetByStorage(storage, out binding)) return;
 
-            VirtualStorages.Unbind(storage);
-
             // 仅当宿主实体确实还是本 mod 挂起的虚拟 storage 时才删除，避免误伤真实建筑。
             if (factory == null) return;
             // 若同一宿主下已无虚拟配送器使用该虚拟 storage，则把宿主实体清空并删掉虚拟 storage。
@@ -72,7 +71,7 @@ namespace DispenserEverywhere.Patches
             if (pool != null)
             {
                 // Any other live dispenser that still points at this storage keeps it alive, and
-                // returning early leaves both the storage and the host id untouched.
+                // returning early leaves the binding, the storage and the host id untouched.
                 for (int i = 1; i < pool.Length; i++)
                 {
                     DispenserComponent d = pool[i];
@@ -82,6 +81,7 @@ namespace DispenserEverywhere.Patches
                 }
             }
 
+            VirtualStorages.Unbind(storage);
             FactoryStorage fs = factory.factoryStorage;
             if (fs?.storagePool == null) return;
             // virtualSid is 0 when the binding has no storage, which skips the removal; resetting
