@@ -34,9 +34,7 @@ namespace DispenserEverywhere.Core
         /// </summary>
         private const int DispenserItemId = 2107;
         /// <summary>
-        /// Serves two roles: it is the shift width of 32 that packs a planet id above an entity id
-        /// in every long key, and it caps how many keys Update takes from each pending set per
-        /// call.
+        /// Caps how many keys Update takes from each pending set per call.
         /// </summary>
         private const int MaxEntitiesPerFrame = 32;
 
@@ -100,7 +98,7 @@ namespace DispenserEverywhere.Core
         /// </summary>
         private static long HostKey(int planetId, int hostEntityId)
         {
-            return ((long)planetId << MaxEntitiesPerFrame) | (uint)hostEntityId;
+            return ((long)planetId << 32) | (uint)hostEntityId;
         }
 
         /// <summary>
@@ -108,7 +106,7 @@ namespace DispenserEverywhere.Core
         /// </summary>
         private static long EntityKey(int planetId, int entityId)
         {
-            return ((long)planetId << MaxEntitiesPerFrame) | (uint)entityId;
+            return ((long)planetId << 32) | (uint)entityId;
         }
 
         /// <summary>判断一个实体 ID 是否为本模组创建的隐藏配送器。</summary>
@@ -132,7 +130,7 @@ namespace DispenserEverywhere.Core
             {
                 long key = kv.Key;
                 int hiddenId = (int)(key & uint.MaxValue);
-                int planetId = (int)(key >> MaxEntitiesPerFrame);
+                int planetId = (int)(key >> 32);
                 PlanetFactory f = ResolveFactory(planetId);
                 // Skips planets whose factory cannot be resolved and ids outside the pool, so a
                 // stale registration never indexes out of range.
@@ -165,7 +163,7 @@ namespace DispenserEverywhere.Core
             if (target == null) return;
             foreach (KeyValuePair<long, int> kv in HiddenByHost)
             {
-                if ((int)(kv.Key >> MaxEntitiesPerFrame) == planetId) target.Add(kv.Value);
+                if ((int)(kv.Key >> 32) == planetId) target.Add(kv.Value);
             }
         }
 
@@ -183,7 +181,7 @@ namespace DispenserEverywhere.Core
             int n = 0;
             foreach (var kv in HiddenByHost)
             {
-                if ((int)(kv.Key >> MaxEntitiesPerFrame) != planetId) continue;
+                if ((int)(kv.Key >> 32) != planetId) continue;
                 int hostId = (int)(kv.Key & uint.MaxValue);
                 n++;
                 sb.AppendLine(DebugInfo(factory, hostId));
@@ -281,7 +279,7 @@ namespace DispenserEverywhere.Core
             // Slot 0 is skipped, and the loop stops at the cursor or at the array length,
             // whichever is smaller.
             int dpCursor = factory.transport.dispenserCursor;
-            int hiddenSkipped = 0;
+            int hiddenRegistered = 0;
             for (int i = 1; i < dpCursor && i < dps.Length; ++i)
             {
                 DispenserComponent d = dps[i];
@@ -328,7 +326,7 @@ namespace DispenserEverywhere.Core
                         // entity stay consistent.
                         HiddenByHost[key] = physicalEntity;
                         HostByHiddenEntity[EntityKey(planetId, physicalEntity)] = hostId;
-                        hiddenSkipped++;
+                        hiddenRegistered++;
                     }
                     // Queued in both branches, so the kept hidden dispenser gets filters derived
                     // from the recipe that was loaded.
@@ -336,9 +334,9 @@ namespace DispenserEverywhere.Core
                 }
             }
             ImportDirtyPlanets.Remove(planetId);
-            // hiddenSkipped counts only the dispensers newly registered here, while the queue
+            // hiddenRegistered counts only the dispensers newly registered here, while the queue
             // sizes cover all planets.
-            Log.Info("[HiddenDispenser] 读档重建：隐藏 " + hiddenSkipped + " 台，待补建/同步队列 " + PendingEnsure.Count + "/" + PendingSync.Count);
+            Log.Info("[HiddenDispenser] 读档重建：隐藏 " + hiddenRegistered + " 台，待补建/同步队列 " + PendingEnsure.Count + "/" + PendingSync.Count);
         }
 
         /// <summary>
@@ -464,7 +462,7 @@ namespace DispenserEverywhere.Core
                 for (int i = 0; i < n; ++i)
                 {
                     PendingEnsure.Remove(keys[i]);
-                    int planetId = (int)(keys[i] >> MaxEntitiesPerFrame);
+                    int planetId = (int)(keys[i] >> 32);
                     int hostId = (int)(keys[i] & uint.MaxValue);
                     PlanetFactory f = ResolveFactory(planetId);
                     if (f == null) continue;
@@ -489,7 +487,7 @@ namespace DispenserEverywhere.Core
                 for (int i = 0; i < n; ++i)
                 {
                     PendingSync.Remove(keys[i]);
-                    int planetId = (int)(keys[i] >> MaxEntitiesPerFrame);
+                    int planetId = (int)(keys[i] >> 32);
                     int hostId = (int)(keys[i] & uint.MaxValue);
                     PlanetFactory f = ResolveFactory(planetId);
                     if (f == null) continue;
@@ -745,9 +743,9 @@ namespace DispenserEverywhere.Core
             int sideCount = 0;
             if (mdAvailable && products.Count > 1)
             {
-                // sideCount ends as min(products.Count - 1, 5). For example, products [A, B, C]
-                // give 2, and the expected side filters are [B, C, 0, 0, 0].
-                for (int i = 1; i < products.Count && sideCount < 5; ++i) sideCount++;
+                // For example, products [A, B, C] give 2, and the expected side filters are
+                // [B, C, 0, 0, 0].
+                sideCount = Math.Min(products.Count - 1, 5);
                 int[] sideFilters = MultipleDeliveryBridge.GetSideFilters(planetId, d.id);
                 // Side filters that cannot be read count as a change, so a full rewrite is
                 // attempted.
@@ -869,10 +867,9 @@ namespace DispenserEverywhere.Core
                     int eid = d.entityId;
                     if (eid > 0 && eid < factory.entityPool.Length && factory.entityPool[eid].id == eid)
                     {
-                        int planetObj; bool hasPower; int _;
                         // Object-less dispensers, which OnFactoryImportEnd registers as hidden,
                         // fail this test.
-                        factory.ReadObjectConn(eid, 0, out hasPower, out planetObj, out _);
+                        factory.ReadObjectConn(eid, 0, out _, out int planetObj, out _);
                         if (planetObj > 0) return i;
                     }
                 }
@@ -913,7 +910,7 @@ namespace DispenserEverywhere.Core
             if (HiddenByHost.TryGetValue(hostKey, out h))
             {
                 HiddenByHost.Remove(hostKey);
-                int planetId = (int)(hostKey >> MaxEntitiesPerFrame);
+                int planetId = (int)(hostKey >> 32);
                 HostByHiddenEntity.Remove(EntityKey(planetId, h));
             }
             PendingEnsure.Remove(hostKey);
@@ -926,7 +923,7 @@ namespace DispenserEverywhere.Core
         /// </summary>
         private static void UnregisterByEntity(long entityKey, int hostEntityId)
         {
-            int planetId = (int)(entityKey >> MaxEntitiesPerFrame);
+            int planetId = (int)(entityKey >> 32);
             HostByHiddenEntity.Remove(entityKey);
             long hostKey = HostKey(planetId, hostEntityId);
             int h;
@@ -948,7 +945,7 @@ namespace DispenserEverywhere.Core
             List<long> toRemove = null;
             foreach (KeyValuePair<long, int> kv in HiddenByHost)
             {
-                if ((int)(kv.Key >> MaxEntitiesPerFrame) != planetId) continue;
+                if ((int)(kv.Key >> 32) != planetId) continue;
                 toRemove = toRemove ?? new List<long>();
                 toRemove.Add(kv.Key);
             }
@@ -956,16 +953,15 @@ namespace DispenserEverywhere.Core
             {
                 for (int i = 0; i < toRemove.Count; ++i)
                 {
-                    // The value read here is the hidden entity id, which is what keys the reverse
-                    // entry.
-                    int hostId = HiddenByHost[toRemove[i]];
-                    HostByHiddenEntity.Remove(EntityKey(planetId, hostId));
+                    // The hidden entity id keys the reverse entry.
+                    int hiddenId = HiddenByHost[toRemove[i]];
+                    HostByHiddenEntity.Remove(EntityKey(planetId, hiddenId));
                     HiddenByHost.Remove(toRemove[i]);
                 }
             }
             // Pending keys are filtered by the planet id held in their high 32 bits.
-            PendingEnsure.RemoveWhere(k => (int)(k >> MaxEntitiesPerFrame) == planetId);
-            PendingSync.RemoveWhere(k => (int)(k >> MaxEntitiesPerFrame) == planetId);
+            PendingEnsure.RemoveWhere(k => (int)(k >> 32) == planetId);
+            PendingSync.RemoveWhere(k => (int)(k >> 32) == planetId);
         }
 
         /// <summary>
