@@ -187,7 +187,7 @@ namespace DispenserEverywhere.Core
                 {
                     int wantId = itemId;
                     int cnt = count;
-                    int itc = 0;
+                    int takenInc = 0;
                     bool hasMutex = f.entityMutexs != null &&
                                     hostEntityId < f.entityMutexs.Length &&
                                     f.entityMutexs[hostEntityId] != null;
@@ -197,7 +197,7 @@ namespace DispenserEverywhere.Core
                         // wantId and cnt are read back after the call. The result counts as taken
                         // only if the id still equals itemId and the count is positive, and the
                         // returned inc travels with it.
-                        station.TakeItem(ref wantId, ref cnt, ref itc);
+                        station.TakeItem(ref wantId, ref cnt, ref takenInc);
                     }
                     finally
                     {
@@ -207,7 +207,7 @@ namespace DispenserEverywhere.Core
                     if (wantId == itemId && cnt > 0)
                     {
                         taken = cnt;
-                        inc = itc;
+                        inc = takenInc;
                         return true;
                     }
 
@@ -367,13 +367,13 @@ namespace DispenserEverywhere.Core
                     remainCount -= add;
                 }
 
-                int inserted1 = count - remainCount;
-                if (inserted1 > 0 && inc != 0)
+                int insertedCount = count - remainCount;
+                if (insertedCount > 0 && inc != 0)
                 {
                     // inc is split in proportion to the items that went in, and the long product
                     // avoids int overflow. For example, inc 10, count 4 and 3 inserted give incAdd
                     // 30 / 4 = 7 and remainInc 3. When the whole count fits, all of inc goes in.
-                    int incAdd = inserted1 == count ? inc : (int)((long)inc * inserted1 / count);
+                    int incAdd = insertedCount == count ? inc : (int)((long)inc * insertedCount / count);
                     if (incAdd > 0)
                     {
                         // The whole incAdd is credited to the first slot requiring itemId, even
@@ -390,7 +390,7 @@ namespace DispenserEverywhere.Core
 
                     remainInc = inc - incAdd;
                 }
-                else if (inserted1 > 0)
+                else if (insertedCount > 0)
                 {
                     // With inc 0 and something inserted, no inc is left over.
                     remainInc = 0;
@@ -400,7 +400,7 @@ namespace DispenserEverywhere.Core
                 // the edit.
                 f.factorySystem.assemblerPool[asmId].served = served;
                 f.factorySystem.assemblerPool[asmId].incServed = incServed;
-                inserted = inserted1;
+                inserted = insertedCount;
             }
             finally
             {

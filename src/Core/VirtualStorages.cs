@@ -87,17 +87,17 @@ namespace DispenserEverywhere.Core
 
             // For example, registering storage B whose bottomStorage is A files the record under A
             // with Storage set to A, not B.
-            StorageComponent binding = storage.bottomStorage != null ? storage.bottomStorage : storage;
-            if (!Bindings.TryGetValue(binding, out Binding record))
+            StorageComponent key = storage.bottomStorage != null ? storage.bottomStorage : storage;
+            if (!Bindings.TryGetValue(key, out Binding record))
             {
                 record = new Binding
                 {
                     Factory = factory,
                     HostEntityId = hostEntityId,
                     Kind = kind,
-                    Storage = binding
+                    Storage = key
                 };
-                Bindings[binding] = record;
+                Bindings[key] = record;
                 Log.Debug($"[VirtualStorage] 登记绑定 {record}");
             }
             else
