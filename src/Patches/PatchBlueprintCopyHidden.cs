@@ -33,7 +33,7 @@ namespace DispenserEverywhere.Patches
             if (!ModConfig.Enabled.Value) return;
             try
             {
-                System.Collections.Generic.HashSet<int> ids = __instance.selectedObjIds;
+                HashSet<int> ids = __instance.selectedObjIds;
                 if (ids == null || ids.Count == 0) return;
 
                 PlanetFactory factory = __instance.factory;

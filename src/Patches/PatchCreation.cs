@@ -78,9 +78,9 @@ namespace DispenserEverywhere.Patches
             try
             {
                 int hostEntity = HostKinds.HostEntityForStorage(f, st);
-                DispenserComponent ghostD = __instance.dispenserPool[dispenserId];
-                if (hostEntity > 0 && ghostD != null && ghostD.id == dispenserId && ghostD.entityId > 0)
-                    HostKinds.RepositionDispenserEntity(f, hostEntity, ghostD.entityId);
+                DispenserComponent dispenser = __instance.dispenserPool[dispenserId];
+                if (hostEntity > 0 && dispenser != null && dispenser.id == dispenserId && dispenser.entityId > 0)
+                    HostKinds.RepositionDispenserEntity(f, hostEntity, dispenser.entityId);
             }
             catch { }
 

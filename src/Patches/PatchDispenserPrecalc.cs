@@ -9,7 +9,6 @@ using HarmonyLib;
 
 namespace DispenserEverywhere.Patches
 {
-    // 规划层（主链路）：
     // Precalc* 直接按 DispenserComponent 路由到宿主自己的库存，绕过 IO 队列。
     [HarmonyPatch(typeof(DispenserComponent))]
     internal static class PatchDispenserPrecalc

@@ -51,8 +51,8 @@ namespace DispenserEverywhere.Patches
                 {
                     DispenserComponent disp = pool[i];
                     if (disp == null || disp.id != i || disp.storage == null) continue;
-                    StorageComponent d = disp.storage.bottomStorage ?? disp.storage;
-                    if (d == storage || disp.storage == storage)
+                    StorageComponent root = disp.storage.bottomStorage ?? disp.storage;
+                    if (root == storage || disp.storage == storage)
                     {
                         // The dispenser stays in the pool with no storage; only its link to the
                         // host's storage is cut.

@@ -105,9 +105,8 @@ namespace DispenserEverywhere.Patches
             int cur = __instance.filter;
             // Rotates through the list. With items [5, 7, 9] and filter 7 the next filter is 9,
             // from 9 it wraps to 5, and a filter not in the list, including 0, starts at 5.
-            int next;
             int hit = items.IndexOf(cur);
-            next = hit >= 0 ? items[(hit + 1) % items.Count] : items[0];
+            int next = hit >= 0 ? items[(hit + 1) % items.Count] : items[0];
             factory.transport.SetDispenserFilter(__instance.id, next);
             ItemProto p = LDB.items.Select(next);
             Log.Info("[Guess] 配送器 " + __instance.id + " 按宿主 " + host + " 配方猜为 " + next + "（"

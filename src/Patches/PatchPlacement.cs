@@ -14,7 +14,7 @@ using UnityEngine;
 
 namespace DispenserEverywhere.Patches
 {
-    // 侧边入口：手持配送器时，若射线命中（或接近命中）可挂载宿主，则走官方
+    // 手持配送器时，若射线命中（或接近命中）可挂载宿主，则走官方
     // "挂载模块"的链路：
     //   castObjectId = 宿主 id
     //   castObjectPos = 模型顶面（extraOffset）
@@ -105,7 +105,6 @@ namespace DispenserEverywhere.Patches
             if (!HostKinds.IsVirtual(kind) && kind != HostKind.BattleBase) return;
             if (!HostKinds.PlacementAllowed(kind)) return;
 
-            _ = factory.entityPool[hostId];
             HostKinds.Placement placement = HostKinds.GetPlacement(factory, hostId, ModConfig.ExtraTopOffset.Value);
             Vector3 pos = placement.Position;
             Quaternion rot = placement.Rotation;

@@ -9,7 +9,7 @@ using HarmonyLib;
 
 namespace DispenserEverywhere.Patches
 {
-    // 入口层（推荐主链路）：
+    // 拦截：
     //   PlanetFactory.PickFromStorage    supply
     //   PlanetFactory.InsertIntoStorage  demand
     // 只对"宿主是本 mod 挂起的虚拟配送器"生效；其余实体完全走原版。

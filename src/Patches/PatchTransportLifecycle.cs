@@ -45,7 +45,7 @@ namespace DispenserEverywhere.Patches
             PlanetFactory factory = __instance.factory;
             try
             {
-                // 由本 mod 拆除时在 OnDispenserRemoved 内会命中 SuppressReplenish，
+                // 由本 mod 拆除时在 OnDispenserRemoved 内会命中 _removingHidden，
                 // 视而不见回迁钩子；这里只处理"外部拆除"。
                 HiddenDispensers.OnDispenserRemoved(factory, id, __state.EntityId, __state.Storage);
             }
